@@ -40,35 +40,41 @@ class Program
 
         // Create node types
         var addNumbersNode = new NodeType(
-            name: "add-numbers",
+            id: "add-numbers",
             type: TalvadexNodeType.AddNumbers,
-            displayName: "Add Numbers",
+            label: "Add Numbers",
             description: "Adds two numbers together",
-            canAddInput: true,
-            canAddOutput: true,
+            addable: true,
+            deletable: true,
             inputs: new PortType[] { numberPortType, numberPortType },
             outputs: new PortType[] { numberPortType },
-            width: Microsoft.FSharp.Core.FSharpOption<double>.Some(200),
-            color: Microsoft.FSharp.Core.FSharpOption<int>.Some(1),
-            isSubgraph: Microsoft.FSharp.Core.FSharpOption<bool>.Some(false),
-            resolver: Microsoft.FSharp.Core.FSharpOption<FSharpFunc<FlumeNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.None
+            initialWidth: Microsoft.FSharp.Core.FSharpOption<double>.Some(200),
+            sortIndex: Microsoft.FSharp.Core.FSharpOption<int>.Some(1),
+            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(false),
+            // "output" is the sum of inputs "a" and "b".
+            resolver: Microsoft.FSharp.Core.FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.Some(
+                FuncConvert.FromFunc((TalvadexNode node, FSharpMap<string, ControlValue> inputData, NodeType nodeType, object context) =>
+                    MapModule.OfArray(new[] { Tuple.Create("output", (object)ControlValue.NewNumberValue(ControlValueModule.toNumber(inputData["a"]) + ControlValueModule.toNumber(inputData["b"]))) })))
         );
 
         // This type is identified by the custom case "concatText" rather than a built-in case. A
         // node matches it only if it is created with the identical custom name, as node2 is.
         var concatTextNode = new NodeType(
-            name: "concat-text",
+            id: "concat-text",
             type: TalvadexNodeType.NewCustomNode("concatText"),
-            displayName: "Concatenate Text",
+            label: "Concatenate Text",
             description: "Concatenates two text strings",
-            canAddInput: true,
-            canAddOutput: true,
+            addable: true,
+            deletable: true,
             inputs: new PortType[] { textPortType, textPortType },
             outputs: new PortType[] { textPortType },
-            width: Microsoft.FSharp.Core.FSharpOption<double>.Some(200),
-            color: Microsoft.FSharp.Core.FSharpOption<int>.Some(2),
-            isSubgraph: Microsoft.FSharp.Core.FSharpOption<bool>.Some(false),
-            resolver: Microsoft.FSharp.Core.FSharpOption<FSharpFunc<FlumeNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.None
+            initialWidth: Microsoft.FSharp.Core.FSharpOption<double>.Some(200),
+            sortIndex: Microsoft.FSharp.Core.FSharpOption<int>.Some(2),
+            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(false),
+            // "output" is input "a" followed by input "b".
+            resolver: Microsoft.FSharp.Core.FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.Some(
+                FuncConvert.FromFunc((TalvadexNode node, FSharpMap<string, ControlValue> inputData, NodeType nodeType, object context) =>
+                    MapModule.OfArray(new[] { Tuple.Create("output", (object)ControlValue.NewTextValue(ControlValueModule.toString(inputData["a"]) + ControlValueModule.toString(inputData["b"]))) })))
         );
 
         // Create plugin
@@ -78,14 +84,14 @@ class Program
             description: "A sample plugin demonstrating Talvadex.Core functionality",
             nodeTypes: new NodeType[] { addNumbersNode, concatTextNode },
             portTypes: new PortType[] { numberPortType, textPortType },
-            configureEngine: null,
             initialize: null,
+            cleanup: null,
             controls: new Control[] { },
-            settings: FSharpMap<string, object>.Empty
+            customRenderers: MapModule.Empty<string, object>()
         );
 
         // Create nodes
-        var addNode = new FlumeNode(
+        var addNode = new TalvadexNode(
             id: "node1",
             type: TalvadexNodeType.AddNumbers,
             x: 200,
@@ -95,14 +101,14 @@ class Program
                 Tuple.Create("a", ControlValue.NewNumberValue(5)),
                 Tuple.Create("b", ControlValue.NewNumberValue(3))
             }),
-            outputConnections: FSharpMap<string, TalvadexConnection[]>.Empty,
-            resolver: Microsoft.FSharp.Core.FSharpOption<FlumeNode>.None,
-            visible: Microsoft.FSharp.Core.FSharpOption<bool>.Some(true)
+            connections: MapModule.Empty<string, TalvadexConnection[]>(),
+            children: Microsoft.FSharp.Core.FSharpOption<TalvadexNode>.None,
+            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(true)
         );
 
         // This node's type must repeat the custom name "concatText" exactly. Its inputs "a" and
         // "b" hold text values, matching the two text ports of that node type.
-        var concatNode = new FlumeNode(
+        var concatNode = new TalvadexNode(
             id: "node2",
             type: TalvadexNodeType.NewCustomNode("concatText"),
             x: 200,
@@ -112,9 +118,9 @@ class Program
                 Tuple.Create("a", ControlValue.NewTextValue("Hello")),
                 Tuple.Create("b", ControlValue.NewTextValue(" World"))
             }),
-            outputConnections: FSharpMap<string, TalvadexConnection[]>.Empty,
-            resolver: Microsoft.FSharp.Core.FSharpOption<FlumeNode>.None,
-            visible: Microsoft.FSharp.Core.FSharpOption<bool>.Some(true)
+            connections: MapModule.Empty<string, TalvadexConnection[]>(),
+            children: Microsoft.FSharp.Core.FSharpOption<TalvadexNode>.None,
+            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(true)
         );
 
         // Initialize plugin manager
@@ -133,7 +139,7 @@ class Program
         if (OptionModule.IsSome(configOption) && OptionModule.IsSome(engineOption))
         {
             // Resolve addition node
-            var addResult = ((FSharpOption<FSharpFunc<FlumeNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>)addNumbersNode.Resolver)
+            var addResult = ((FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>)addNumbersNode.Resolver)
                 .Value.Invoke(addNode)
                 .Invoke(addNode.InputData)
                 .Invoke(addNumbersNode)
@@ -146,7 +152,7 @@ class Program
             Console.WriteLine($"Addition result: {addResult["output"]}");
 
             // Resolve concatenation node
-            var concatResult = ((FSharpOption<FSharpFunc<FlumeNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>)concatTextNode.Resolver)
+            var concatResult = ((FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>)concatTextNode.Resolver)
                 .Value.Invoke(concatNode)
                 .Invoke(concatNode.InputData)
                 .Invoke(concatTextNode)

@@ -128,6 +128,19 @@ public static class Program
             })
         );
     
+    /// <summary>
+    /// Registers the sample plugin and runs both nodes through its engine.
+    /// </summary>
+    public static void Main()
+    {
+        var pluginManager = new PluginManager();
+        pluginManager.RegisterPlugin(samplePlugin);
+        var engine = pluginManager.GetEngine(samplePlugin.Id).Value;
+        var nodes = MapModule.OfArray(new[] { Tuple.Create(additionNode.Id, additionNode), Tuple.Create(concatNode.Id, concatNode) });
+        Console.WriteLine($"Addition result: {TalvadexEngine.executeNode(engine, additionNode, nodes, null)["result"]}");
+        Console.WriteLine($"Concatenation result: {TalvadexEngine.executeNode(engine, concatNode, nodes, null)["result"]}");
+    }
+
     // Helper methods
     private static float TryExtractNumber(FSharpOption<ControlValue> value) =>
         value switch

@@ -25,7 +25,7 @@ static class Program
     public static TalvadexNode concatNode => Definitions.ConcatNode;
 
     [EntryPoint]
-    public static int main(string[] argv)
+    public static int Main(string[] argv)
     {
         // Any first touch of a Definitions member runs its static constructor, which prints "Hello
         // from F#" and builds every port, node type, plugin and node. This write makes that happen

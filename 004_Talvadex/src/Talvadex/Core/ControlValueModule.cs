@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.FSharp.Collections;
 
 namespace Talvadex.Core
@@ -52,6 +53,47 @@ namespace Talvadex.Core
                     return 0.0;
                 default:
                     return ((ControlValue.NumberValue)value).Item;
+            }
+        }
+
+        /// <summary>
+        /// A value's text: text and a selection as they are, a number in invariant culture, a flag
+        /// as "True" or "False". Like toNumber, a multi-select or an object gives the empty value.
+        /// </summary>
+        public static string toString(ControlValue value)
+        {
+            switch (value)
+            {
+                case ControlValue.TextValue text:
+                    return text.Item;
+                case ControlValue.NumberValue number:
+                    return number.Item.ToString(CultureInfo.InvariantCulture);
+                case ControlValue.BooleanValue boolean:
+                    return boolean.Item.ToString();
+                case ControlValue.SelectValue select:
+                    return select.Item;
+                default:
+                    return "";
+            }
+        }
+
+        /// <summary>
+        /// A value's truth: a number is true when it is not zero, text when bool.TryParse reads
+        /// it as true; every other kind is false.
+        /// </summary>
+        public static bool toBoolean(ControlValue value)
+        {
+            switch (value)
+            {
+                case ControlValue.BooleanValue boolean:
+                    return boolean.Item;
+                case ControlValue.NumberValue number:
+                    return number.Item != 0.0;
+                case ControlValue.TextValue text:
+                    bool parsed;
+                    return bool.TryParse(text.Item, out parsed) && parsed;
+                default:
+                    return false;
             }
         }
 

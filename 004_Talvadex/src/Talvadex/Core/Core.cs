@@ -14,6 +14,7 @@ using Thoth.Json.Net;
 namespace Talvadex.Core
 {
     [Serializable]
+    [CompilationMapping(SourceConstructFlags.RecordType)]
     public sealed class TalvadexPlugin
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -43,22 +44,31 @@ namespace Talvadex.Core
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal readonly FSharpMap<string, object> rendererMap;
 
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
         public string Id => pluginId;
 
+        [CompilationMapping(SourceConstructFlags.Field, 1)]
         public string Name => pluginName;
 
+        [CompilationMapping(SourceConstructFlags.Field, 2)]
         public string Description => pluginDescription;
 
+        [CompilationMapping(SourceConstructFlags.Field, 3)]
         public NodeType[] NodeTypes => nodeTypeList;
 
+        [CompilationMapping(SourceConstructFlags.Field, 4)]
         public PortType[] PortTypes => portTypeList;
 
+        [CompilationMapping(SourceConstructFlags.Field, 5)]
         public FSharpOption<FSharpFunc<TalvadexConfig, Unit>> Initialize => initializeHook;
 
+        [CompilationMapping(SourceConstructFlags.Field, 6)]
         public FSharpOption<FSharpFunc<Unit, Unit>> Cleanup => cleanupHook;
 
+        [CompilationMapping(SourceConstructFlags.Field, 7)]
         public Control[] Controls => controlList;
 
+        [CompilationMapping(SourceConstructFlags.Field, 8)]
         public FSharpMap<string, object> CustomRenderers => rendererMap;
 
         /// <summary>
@@ -81,14 +91,24 @@ namespace Talvadex.Core
             rendererMap = customRenderers;
         }
 
+        /// <summary>
+        /// A plugin of the given node types (the values of the pairs) and port types, with no
+        /// hooks, controls or renderers. The port resolvers are not kept.
+        /// </summary>
+        public static TalvadexPlugin NewTalvadexPlugin(string id, string name, FSharpList<Tuple<string, NodeType>> nodeTypes, FSharpMap<string, PortType> portTypes, FSharpMap<string, Func<TalvadexPortType, FSharpMap<string, ControlValue>, object, object>> portResolvers)
+        {
+            return new TalvadexPlugin(id, name, null, ArrayModule.Map(FuncConvert.FromFunc<Tuple<string, NodeType>, NodeType>(pair => pair.Item2), ArrayModule.OfList(nodeTypes)), SeqModule.ToArray(MapModule.Values(portTypes)), null, null, new Control[0], MapModule.Empty<string, object>());
+        }
+
         public sealed override string ToString()
         {
-            // %+A prints the fields structurally, including the internal ones.
+            // %+A prints the record's fields structurally.
             return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<TalvadexPlugin, string>, Unit, string, string, TalvadexPlugin>("%+A")).Invoke(this);
         }
     }
 
     [Serializable]
+    [CompilationMapping(SourceConstructFlags.RecordType)]
     public sealed class PluginRegistration
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -100,10 +120,13 @@ namespace Talvadex.Core
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal readonly TalvadexRootEngine rootEngine;
 
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
         public TalvadexPlugin Plugin => registeredPlugin;
 
+        [CompilationMapping(SourceConstructFlags.Field, 1)]
         public TalvadexConfig Config => registeredConfig;
 
+        [CompilationMapping(SourceConstructFlags.Field, 2)]
         public TalvadexRootEngine Engine => rootEngine;
 
         [DynamicDependency(DynamicallyAccessedMemberTypes.PublicFields | DynamicallyAccessedMemberTypes.NonPublicFields | DynamicallyAccessedMemberTypes.PublicProperties | DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(PluginRegistration))]
@@ -123,7 +146,7 @@ namespace Talvadex.Core
     [Serializable]
     public class PluginManager
     {
-        internal FSharpMap<string, PluginRegistration> plugins;
+        internal FSharpMap<string, PluginRegistration> plugins = MapModule.Empty<string, PluginRegistration>();
 
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         internal object defaultPortResolver(TalvadexPortType portType, FSharpMap<string, ControlValue> inputData, object value)
@@ -159,6 +182,40 @@ namespace Talvadex.Core
         }
 
         /// <summary>
+        /// The engine's resolver for node types without their own. AddNumbers puts the sum of the
+        /// numbers among its inputs under "output", looking into the object arrays that
+        /// executeNode's merge builds and the ObjectValue that resolveRootNode wraps an upstream
+        /// value in. Any other node type passes its inputs through as its outputs.
+        /// </summary>
+        [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
+        internal FSharpMap<string, object> defaultNodeResolver(TalvadexNode node, FSharpMap<string, ControlValue> inputData, NodeType nodeType, object context)
+        {
+            if (nodeType.Type.Equals(TalvadexNodeType.AddNumbers))
+            {
+                double sum = SeqModule.SumBy(FuncConvert.FromFunc<ControlValue, double>(sumOfNumbers), MapModule.Values(inputData));
+                return MapModule.OfArray(new[] { Tuple.Create("output", (object)ControlValue.NewNumberValue(sum)) });
+            }
+            return MapModule.Map(FuncConvert.FromFunc<string, ControlValue, object>((key, value) => value), inputData);
+        }
+
+        internal static double sumOfNumbers(object value)
+        {
+            switch (value)
+            {
+                case double number:
+                    return number;
+                case ControlValue.NumberValue number:
+                    return number.Item;
+                case ControlValue.ObjectValue obj:
+                    return sumOfNumbers(obj.Item);
+                case object[] items:
+                    return ArrayModule.SumBy(FuncConvert.FromFunc<object, double>(sumOfNumbers), items);
+                default:
+                    return 0.0;
+            }
+        }
+
+        /// <summary>
         /// Registers a plugin under its id. The steps run in order: build the config, create the
         /// engine, run the setup hook, then store the registration. If the hook throws, nothing is
         /// stored. Registering an id again replaces the earlier entry, because FSharpMap.Add
@@ -180,6 +237,16 @@ namespace Talvadex.Core
             }
             PluginRegistration value = new PluginRegistration(plugin, config, engine);
             plugins = MapModule.Add(plugin.pluginId, value, plugins);
+        }
+
+        public FSharpOption<TalvadexConfig> GetConfig(string id)
+        {
+            return OptionModule.Map(FuncConvert.FromFunc<PluginRegistration, TalvadexConfig>(registration => registration.registeredConfig), MapModule.TryFind(id, plugins));
+        }
+
+        public FSharpOption<TalvadexRootEngine> GetEngine(string id)
+        {
+            return OptionModule.Map(FuncConvert.FromFunc<PluginRegistration, TalvadexRootEngine>(registration => registration.rootEngine), MapModule.TryFind(id, plugins));
         }
     }
 }

@@ -1440,6 +1440,29 @@ namespace Talvadex.Core
             {
             }
 
+            /// <summary>
+            /// The inverse of ControlValueJsonDecoder: the same tags, a number as invariant text
+            /// that parses back to the same double, a multiSelect as the JSON text of its array.
+            /// </summary>
+            public override ControlValueJson Invoke(string key, ControlValue value)
+            {
+                switch (value)
+                {
+                    case ControlValue.NumberValue number:
+                        return new ControlValueJson("number", number.Item.ToString("R", CultureInfo.InvariantCulture));
+                    case ControlValue.TextValue text:
+                        return new ControlValueJson("text", text.Item);
+                    case ControlValue.BooleanValue boolean:
+                        return new ControlValueJson("boolean", boolean.Item.ToString());
+                    case ControlValue.SelectValue select:
+                        return new ControlValueJson("select", select.Item);
+                    case ControlValue.MultiSelectValue multiSelect:
+                        return new ControlValueJson("multiSelect", Encode.Auto.toString<string[]>(0, multiSelect.Item, null, null, null));
+                    default:
+                        return new ControlValueJson("object", Convert.ToString(((ControlValue.ObjectValue)value).Item, CultureInfo.InvariantCulture));
+                }
+            }
+
             internal static readonly ControlValueEncoder Instance = new ControlValueEncoder();
         }
 
@@ -1833,6 +1856,11 @@ namespace Talvadex.Core
         {
             internal ControlValueExportEncoder()
             {
+            }
+
+            public override ControlValueJson Invoke(string key, ControlValue value)
+            {
+                return ControlValueEncoder.Instance.Invoke(key, value);
             }
 
             internal static readonly ControlValueExportEncoder Instance = new ControlValueExportEncoder();

@@ -15,6 +15,29 @@ namespace Talvadex.Core
     public static class TalvadexEngine
     {
         /// <summary>
+        /// A config with the node types keyed by Id, the port types by Name and the controls by
+        /// Id; it has no context, an empty cache and circular behavior off.
+        /// </summary>
+        public static TalvadexConfig createConfig(NodeType[] nodeTypes, PortType[] portTypes, Control[] controls)
+        {
+            return new TalvadexConfig(
+              MapModule.OfArray(ArrayModule.Map(FuncConvert.FromFunc<NodeType, Tuple<string, NodeType>>(nt => Tuple.Create(nt.Id, nt)), nodeTypes)),
+              MapModule.OfArray(ArrayModule.Map(FuncConvert.FromFunc<PortType, Tuple<string, PortType>>(p => Tuple.Create(p.Name, p)), portTypes)),
+              MapModule.OfArray(ArrayModule.Map(FuncConvert.FromFunc<Control, Tuple<string, Control>>(c => Tuple.Create(c.Id, c)), controls)),
+              null,
+              MapModule.Empty<string, object>(),
+              false);
+        }
+
+        public static TalvadexRootEngine createEngine(
+          TalvadexConfig config,
+          FSharpFunc<TalvadexPortType, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<object, object>>> portResolver,
+          FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>> nodeResolver)
+        {
+            return new TalvadexRootEngine(config, portResolver, nodeResolver);
+        }
+
+        /// <summary>
         /// Runs one node after first running, recursively, every upstream node its connections
         /// point to. A source reached through several connections runs once per connection, and a
         /// cycle in the connections recurses without end.
@@ -121,7 +144,7 @@ namespace Talvadex.Core
                     return ArrayModule.Map(FuncConvert.FromFunc<TalvadexConnection, FSharpOption<Tuple<string, ControlValue>>>(conn =>
                       {
                           // Look up the source node
-                          var sourceNodeOpt = MapModule.TryFind<string, TalvadexNode>(conn.SourceNodeId, nodes);
+                          var sourceNodeOpt = MapModule.TryFind<string, TalvadexNode>(conn.NodeId, nodes);
                           // A connection whose source id is not in the graph yields None and is
                           // dropped by Choose, so dangling links are skipped rather than failing.
                           if (sourceNodeOpt != null)
@@ -130,7 +153,7 @@ namespace Talvadex.Core
                               FSharpFunc<string, string>.InvokeFast(
                                 ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<string, FSharpFunc<string, Unit>>>(
                                   new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>>("Processing connection from %s to %s")),
-                                conn.SourceNodeId, node.Id);
+                                conn.NodeId, node.Id);
 
                               // The source type lookup only checks that the type exists and fails
                               // with "Source node type %A not found" if it does not; the NodeType
@@ -146,14 +169,14 @@ namespace Talvadex.Core
                                     new PrintfFormat<FSharpFunc<TalvadexNodeType, NodeType>, Unit, string, NodeType, TalvadexNodeType>("Source node type %A not found")).Invoke(sourceNode.Type);
 
                               // Recursive call. Its result is keyed by output port name, and
-                              // conn.SourcePort picks the one value this connection carries.
+                              // conn.PortName picks the one value this connection carries.
                               var sourceValue = executeNode(engine, sourceNode, nodes, context);
                               // Log result
                               ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<FSharpMap<string, object>, Unit>>(
                                 new PrintfFormat<FSharpFunc<FSharpMap<string, object>, Unit>, TextWriter, Unit, Unit, FSharpMap<string, object>>("Connection result: %A")).Invoke(sourceValue);
                               // A source result with no entry for the port yields None, so that
                               // connection adds nothing.
-                              var targetValueOpt = MapModule.TryFind(conn.SourcePort, sourceValue);
+                              var targetValueOpt = MapModule.TryFind(conn.PortName, sourceValue);
                               if (targetValueOpt != null)
                               {
                                   var targetValue = targetValueOpt.Value;
@@ -212,7 +235,7 @@ namespace Talvadex.Core
 
                 // Gets the same four arguments as a custom resolver, so the two can be swapped
                 // without changing callers.
-                var defaultResult = FSharpFunc<TalvadexNode, FSharpMap<string, ControlValue>>.InvokeFast<NodeType, object, FSharpMap<string, object>>(engine.DefaultResolver, node, inputData, nodeType, context);
+                var defaultResult = FSharpFunc<TalvadexNode, FSharpMap<string, ControlValue>>.InvokeFast<NodeType, object, FSharpMap<string, object>>(engine.NodeResolver, node, inputData, nodeType, context);
                 // Log default result
                 FSharpFunc<string, FSharpMap<string, object>>.InvokeFast(
                   ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<string, FSharpFunc<FSharpMap<string, object>, Unit>>>(
@@ -297,14 +320,14 @@ namespace Talvadex.Core
                         return ArrayModule.Map(FuncConvert.FromFunc<TalvadexConnection, FSharpOption<Tuple<string, ControlValue>>>(conn =>
                           {
                               // Look up the source node
-                              var sourceNodeOpt = MapModule.TryFind<string, TalvadexNode>(conn.SourceNodeId, nodes);
+                              var sourceNodeOpt = MapModule.TryFind<string, TalvadexNode>(conn.NodeId, nodes);
                               if (sourceNodeOpt != null)
                               {
                                   // Log the connection
                                   FSharpFunc<string, string>.InvokeFast(
                                     ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<string, FSharpFunc<string, Unit>>>(
                                       new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>>("Processing connection from %s to %s")),
-                                    conn.SourceNodeId, node.Id);
+                                    conn.NodeId, node.Id);
 
                                   var sourceNode = sourceNodeOpt.Value;
                                   // Make sure the source node type is known
@@ -322,7 +345,7 @@ namespace Talvadex.Core
                                   // Log result
                                   ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<FSharpMap<string, object>, Unit>>(
                                     new PrintfFormat<FSharpFunc<FSharpMap<string, object>, Unit>, TextWriter, Unit, Unit, FSharpMap<string, object>>("Connection result: %A")).Invoke(sourceValue);
-                                  var targetValueOpt = MapModule.TryFind(conn.SourcePort, sourceValue);
+                                  var targetValueOpt = MapModule.TryFind(conn.PortName, sourceValue);
                                   if (targetValueOpt != null)
                                   {
                                       var targetValue = targetValueOpt.Value;
@@ -357,7 +380,7 @@ namespace Talvadex.Core
                     ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<string, Unit>>(
                       new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Using default resolver for %s")).Invoke(node.Id);
 
-                    return FSharpFunc<TalvadexNode, FSharpMap<string, ControlValue>>.InvokeFast<NodeType, object, FSharpMap<string, object>>(engine.DefaultResolver, node, inputData, typeObj, context);
+                    return FSharpFunc<TalvadexNode, FSharpMap<string, ControlValue>>.InvokeFast<NodeType, object, FSharpMap<string, object>>(engine.NodeResolver, node, inputData, typeObj, context);
                 }
             }), rootNodes);
 
@@ -371,10 +394,10 @@ namespace Talvadex.Core
         public static object resolvePort(TalvadexRootEngine engine, TalvadexPortType portType, FSharpMap<string, ControlValue> inputData, object context)
         {
             var portConfigOpt = SeqModule.TryFind(
-              FuncConvert.FromFunc<PortType, bool>(p => p.PortType.Equals(portType, LanguagePrimitives.GenericEqualityComparer)),
+              FuncConvert.FromFunc<PortType, bool>(p => p.Type.Equals(portType, LanguagePrimitives.GenericEqualityComparer)),
               MapModule.Values(engine.Config.PortTypes));
             // A missing port config and a config with no resolver both fall back to
-            // engine.DefaultPortResolver.
+            // engine.PortResolver.
             if (portConfigOpt != null)
             {
                 var portConfig = portConfigOpt.Value;
@@ -382,9 +405,9 @@ namespace Talvadex.Core
                 {
                     return FSharpFunc<TalvadexPortType, FSharpMap<string, ControlValue>>.InvokeFast(portConfig.Resolver.Value, portType, inputData, context);
                 }
-                return FSharpFunc<TalvadexPortType, FSharpMap<string, ControlValue>>.InvokeFast(engine.DefaultPortResolver, portType, inputData, context);
+                return FSharpFunc<TalvadexPortType, FSharpMap<string, ControlValue>>.InvokeFast(engine.PortResolver, portType, inputData, context);
             }
-            return FSharpFunc<TalvadexPortType, FSharpMap<string, ControlValue>>.InvokeFast(engine.DefaultPortResolver, portType, inputData, context);
+            return FSharpFunc<TalvadexPortType, FSharpMap<string, ControlValue>>.InvokeFast(engine.PortResolver, portType, inputData, context);
         }
         /// <summary>
         /// Returns a new graph where nodeId's InputData has portName set to value, replacing any
@@ -405,9 +428,9 @@ namespace Talvadex.Core
                 new TalvadexNode(
                   existingNodeOpt.Value.Id,
                   existingNodeOpt.Value.Type,
-                  existingNodeOpt.Value.Position,
-                  existingNodeOpt.Value.Port,
-                  existingNodeOpt.Value.Title,
+                  existingNodeOpt.Value.Width,
+                  existingNodeOpt.Value.X,
+                  existingNodeOpt.Value.Y,
                   MapModule.Add<string, ControlValue>(
                     portName,
                     value,
@@ -434,9 +457,9 @@ namespace Talvadex.Core
                 new TalvadexNode(
                   existingNodeOpt.Value.Id,
                   existingNodeOpt.Value.Type,
-                  existingNodeOpt.Value.Position,
-                  existingNodeOpt.Value.Port,
-                  existingNodeOpt.Value.Title,
+                  existingNodeOpt.Value.Width,
+                  existingNodeOpt.Value.X,
+                  existingNodeOpt.Value.Y,
                   existingNodeOpt.Value.InputData,
                   MapModule.Add<string, TalvadexConnection[]>(
                     portName,
@@ -484,7 +507,7 @@ namespace Talvadex.Core
             // Only the target's AllowedConnections are checked, so the rule is one-way and the
             // source port puts no limit on the target.
             return ArrayModule.Contains(
-              sourcePortConfig.PortType,
+              sourcePortConfig.Type,
               targetPortConfig.AllowedConnections);
         }
     }
