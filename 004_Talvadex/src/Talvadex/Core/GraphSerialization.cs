@@ -111,8 +111,8 @@ namespace Talvadex.Core
                 double y = n.Y;
                 double width = n.Width;
                 FSharpMap<string, ControlValue> inputData = n.InputData;
-                // The export path uses its own encoder instances, so export output can differ from
-                // encodeNode if the two encoders diverge.
+                // The export path uses its own encoder instances; its value encoder shares
+                // ControlValueEncoder's body, so export output matches encodeNode.
                 FSharpMap<string, GraphSerialization.ControlValueJson> fSharpMap2 = MapModule.Map<string, ControlValue, GraphSerialization.ControlValueJson>(GraphSerialization.ControlValueExportEncoder.Instance, inputData);
                 FSharpMap<string, TalvadexConnection[]> connections = n.Connections;
                 // The argument order here is id, type, x, y, width, which matches NodeJson, not
