@@ -25,8 +25,11 @@ namespace Talvadex.Tests
             var graph = Graph(upstream, sum);
 
             Assert.Equal(15.0, Number(TalvadexEngine.executeNode(engine, sum, graph, null)["output"]));
-            // The root run replaces the stored 10 with the upstream value wrapped in an ObjectValue.
+            // The root run replaces the stored 10 with the upstream value.
             Assert.Equal(5.0, Number(TalvadexEngine.resolveRootNode(engine, graph, null)["output"]));
+            // A root node gets an upstream ControlValue as it is, not wrapped in an ObjectValue.
+            var pass = Node("pass", PassKind, Inputs(), Links(("a", From("up", "output"))), FSharpOption<bool>.Some(true));
+            Assert.Equal(5.0, Number(TalvadexEngine.resolveRootNode(Engine(new[] { Add, Pass }), Graph(upstream, pass), null)["a"]));
         }
 
         [Fact]

@@ -183,9 +183,9 @@ namespace Talvadex.Core
 
         /// <summary>
         /// The engine's resolver for node types without their own. AddNumbers puts the sum of the
-        /// numbers among its inputs under "output", looking into the object arrays that
-        /// executeNode's merge builds and the ObjectValue that resolveRootNode wraps an upstream
-        /// value in. Any other node type passes its inputs through as its outputs.
+        /// numbers among its inputs under "output", looking into the object arrays, wrapped in an
+        /// ObjectValue, that executeNode's merge builds. Any other node type passes its inputs
+        /// through as its outputs.
         /// </summary>
         [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
         internal FSharpMap<string, object> defaultNodeResolver(TalvadexNode node, FSharpMap<string, ControlValue> inputData, NodeType nodeType, object context)

@@ -349,9 +349,10 @@ namespace Talvadex.Core
                                   if (targetValueOpt != null)
                                   {
                                       var targetValue = targetValueOpt.Value;
-                                      // Every upstream value is wrapped as ObjectValue, even one
-                                      // that is already a ControlValue, so a root node can see a
-                                      // ControlValue nested inside ObjectValue.
+                                      // As in executeNode, a ControlValue is passed on as is and
+                                      // anything else is wrapped as an ObjectValue.
+                                      if (targetValue is ControlValue cv)
+                                          return FSharpOption<Tuple<string, ControlValue>>.Some(new Tuple<string, ControlValue>(key, cv));
                                       return FSharpOption<Tuple<string, ControlValue>>.Some(new Tuple<string, ControlValue>(key, ControlValue.NewObjectValue(targetValue)));
                                   }
                               }
