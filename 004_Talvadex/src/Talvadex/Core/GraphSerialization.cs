@@ -36,14 +36,12 @@ namespace Talvadex.Core
             string text = Encode.Auto.toString<GraphSerialization.ConnectionJson>(0, connectionJson, null, null, null);
             // The passthrough decoder accepts any JSON value unchanged. It fails only if the text
             // itself is not valid JSON.
-            FSharpResult<JToken, string> fSharpResult = Decode.fromString<JToken>(GraphSerialization.ConnectionTokenPassthrough.Instance, text);
-            int tag = fSharpResult.Tag;
-            if (tag != 0)
+            FSharpResult<JToken, string> result = Decode.fromString<JToken>(GraphSerialization.ConnectionTokenPassthrough.Instance, text);
+            if (result.IsError)
             {
-                string errorValue = fSharpResult.ErrorValue;
-                throw Operators.Failure(errorValue);
+                throw Operators.Failure(result.ErrorValue);
             }
-            return fSharpResult.ResultValue;
+            return result.ResultValue;
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
@@ -62,25 +60,23 @@ namespace Talvadex.Core
         internal static JToken encodeNode(TalvadexNode node)
         {
             string id = node.Id;
-            string text = node.Type.ToString();
+            string type = node.Type.ToString();
             double x = node.X;
             double y = node.Y;
             double width = node.Width;
             FSharpMap<string, ControlValue> inputData = node.InputData;
-            FSharpMap<string, GraphSerialization.ControlValueJson> fSharpMap = MapModule.Map<string, ControlValue, GraphSerialization.ControlValueJson>(GraphSerialization.ControlValueEncoder.Instance, inputData);
+            FSharpMap<string, GraphSerialization.ControlValueJson> inputValues = MapModule.Map<string, ControlValue, GraphSerialization.ControlValueJson>(GraphSerialization.ControlValueEncoder.Instance, inputData);
             FSharpMap<string, TalvadexConnection[]> connections = node.Connections;
             // The root flag is passed through as an option. When it is None, whatever Encode.Auto
             // emits for None is what appears in the output.
-            GraphSerialization.NodeJson nodeJson = new GraphSerialization.NodeJson(id, text, x, y, width, fSharpMap, MapModule.Map<string, TalvadexConnection[], GraphSerialization.ConnectionJson[]>(GraphSerialization.ConnectionListEncoder.Instance, connections), node.Root);
-            string text2 = Encode.Auto.toString<GraphSerialization.NodeJson>(0, nodeJson, null, null, null);
-            FSharpResult<JToken, string> fSharpResult = Decode.fromString<JToken>(GraphSerialization.NodeTokenPassthrough.Instance, text2);
-            int tag = fSharpResult.Tag;
-            if (tag != 0)
+            GraphSerialization.NodeJson nodeJson = new GraphSerialization.NodeJson(id, type, x, y, width, inputValues, MapModule.Map<string, TalvadexConnection[], GraphSerialization.ConnectionJson[]>(GraphSerialization.ConnectionListEncoder.Instance, connections), node.Root);
+            string text = Encode.Auto.toString<GraphSerialization.NodeJson>(0, nodeJson, null, null, null);
+            FSharpResult<JToken, string> result = Decode.fromString<JToken>(GraphSerialization.NodeTokenPassthrough.Instance, text);
+            if (result.IsError)
             {
-                string errorValue = fSharpResult.ErrorValue;
-                throw Operators.Failure(errorValue);
+                throw Operators.Failure(result.ErrorValue);
             }
-            return fSharpResult.ResultValue;
+            return result.ResultValue;
         }
 
         /// <summary>
@@ -89,8 +85,7 @@ namespace Talvadex.Core
         /// </summary>
         internal static FSharpFunc<string, FSharpFunc<JToken, FSharpResult<TalvadexNode, DecodeError>>> decodeNode(FSharpMap<string, NodeType> nodeTypes)
         {
-            FSharpFunc<Decode.IGetters, TalvadexNode> fSharpFunc = new GraphSerialization.NodeBuilder(nodeTypes);
-            return new GraphSerialization.NodeObjectDecoder(fSharpFunc);
+            return new GraphSerialization.NodeObjectDecoder(new GraphSerialization.NodeBuilder(nodeTypes));
         }
 
         /// <summary>
@@ -101,55 +96,55 @@ namespace Talvadex.Core
         {
             ICollection<TalvadexNode> values = MapModule.Values<string, TalvadexNode>(nodes);
             TalvadexNode[] nodeArray = SeqModule.ToArray<TalvadexNode>(values);
-            GraphSerialization.NodeJson[] array = new GraphSerialization.NodeJson[nodeArray.Length];
-            for (int i = 0; i < array.Length; i++)
+            GraphSerialization.NodeJson[] nodeJsons = new GraphSerialization.NodeJson[nodeArray.Length];
+            for (int i = 0; i < nodeJsons.Length; i++)
             {
                 TalvadexNode n = nodeArray[i];
                 string id = n.Id;
-                string tag = n.Type.ToString();
+                string type = n.Type.ToString();
                 double x = n.X;
                 double y = n.Y;
                 double width = n.Width;
                 FSharpMap<string, ControlValue> inputData = n.InputData;
                 // The export path uses its own encoder instances; its value encoder shares
                 // ControlValueEncoder's body, so export output matches encodeNode.
-                FSharpMap<string, GraphSerialization.ControlValueJson> fSharpMap2 = MapModule.Map<string, ControlValue, GraphSerialization.ControlValueJson>(GraphSerialization.ControlValueExportEncoder.Instance, inputData);
+                FSharpMap<string, GraphSerialization.ControlValueJson> inputValues = MapModule.Map<string, ControlValue, GraphSerialization.ControlValueJson>(GraphSerialization.ControlValueExportEncoder.Instance, inputData);
                 FSharpMap<string, TalvadexConnection[]> connections = n.Connections;
                 // The argument order here is id, type, x, y, width, which matches NodeJson, not
                 // TalvadexNode.
-                array[i] = new GraphSerialization.NodeJson(id, tag, x, y, width, fSharpMap2, MapModule.Map<string, TalvadexConnection[], GraphSerialization.ConnectionJson[]>(GraphSerialization.ConnectionListExportEncoder.Instance, connections), n.Root);
+                nodeJsons[i] = new GraphSerialization.NodeJson(id, type, x, y, width, inputValues, MapModule.Map<string, TalvadexConnection[], GraphSerialization.ConnectionJson[]>(GraphSerialization.ConnectionListExportEncoder.Instance, connections), n.Root);
             }
             // The version string is written but never checked on import. A reader with a different
             // schema relies only on field shapes.
-            GraphSerialization.GraphJson graphJson = new GraphSerialization.GraphJson(array, "1.0");
+            GraphSerialization.GraphJson graphJson = new GraphSerialization.GraphJson(nodeJsons, "1.0");
             return Encode.Auto.toString<GraphSerialization.GraphJson>(4, graphJson, null, null, null);
         }
 
+        /// <summary>
+        /// Both file formats go through this one entry point. It fails by throwing, never by
+        /// returning a partial map.
+        /// </summary>
         [CompilationArgumentCounts(new int[] { 1, 1 })]
         public static FSharpMap<string, TalvadexNode> importGraph(string json, FSharpMap<string, NodeType> nodeTypes)
         {
             // Decode.Auto reads the whole document into the record shapes below by reflection. Any
             // shape mismatch stops the import here, before any node type is looked up.
-            FSharpResult<GraphSerialization.GraphJson, string> fSharpResult = Decode.Auto.fromString<GraphSerialization.GraphJson>(json, null, null);
-            int tag = fSharpResult.Tag;
-            if (tag != 0)
+            FSharpResult<GraphSerialization.GraphJson, string> result = Decode.Auto.fromString<GraphSerialization.GraphJson>(json, null, null);
+            if (result.IsError)
             {
-                string errorValue = fSharpResult.ErrorValue;
-                string text = "Failed to decode graph: " + errorValue;
-                throw Operators.Failure(text);
+                throw Operators.Failure("Failed to decode graph: " + result.ErrorValue);
             }
-            GraphSerialization.GraphJson resultValue = fSharpResult.ResultValue;
             // A document whose node list is present but empty passes this check and yields an
             // empty map. Only a missing or null list throws.
-            GraphSerialization.NodeJson[] array = resultValue.NodeList;
-            if (array == null)
+            GraphSerialization.NodeJson[] nodeJsons = result.ResultValue.NodeList;
+            if (nodeJsons == null)
             {
                 throw new ArgumentNullException("array");
             }
-            Tuple<string, TalvadexNode>[] array2 = new Tuple<string, TalvadexNode>[array.Length];
-            for (int i = 0; i < array2.Length; i++)
+            Tuple<string, TalvadexNode>[] entries = new Tuple<string, TalvadexNode>[nodeJsons.Length];
+            for (int i = 0; i < entries.Length; i++)
             {
-                GraphSerialization.NodeJson n = array[i];
+                GraphSerialization.NodeJson n = nodeJsons[i];
                 // The lookup scans every catalogue value once per stored node, so cost grows with
                 // node count times catalogue size. The catalogue keys are never consulted, only
                 // each entry's Type.
@@ -165,25 +160,25 @@ namespace Talvadex.Core
                 NodeType nodeType = found.Value;
                 // The catalogue entry supplies the typed value. The stored string is used only to
                 // find it.
-                string id = n.NodeId2;
+                string id = n.NodeId;
                 TalvadexNodeType type = nodeType.Type;
                 double width = n.NodeWidth;
                 double x = n.PositionX;
                 double y = n.PositionY;
-                FSharpMap<string, GraphSerialization.ControlValueJson> fSharpMap = n.InputValues;
+                FSharpMap<string, GraphSerialization.ControlValueJson> inputValues = n.InputValues;
                 // Every input value is converted eagerly. One bad value, such as an unparsable
                 // number or an unknown control type, aborts the whole import.
-                FSharpMap<string, ControlValue> fSharpMap2 = MapModule.Map<string, GraphSerialization.ControlValueJson, ControlValue>(GraphSerialization.ControlValueJsonDecoder.Instance, fSharpMap);
+                FSharpMap<string, ControlValue> inputData = MapModule.Map<string, GraphSerialization.ControlValueJson, ControlValue>(GraphSerialization.ControlValueJsonDecoder.Instance, inputValues);
                 FSharpMap<string, GraphSerialization.ConnectionJson[]> connectionMap = n.ConnectionMap;
                 // The TalvadexNode constructor takes width before x and y, while NodeJson takes x,
                 // y, width. Keep the argument order when editing either side.
-                TalvadexNode talvadexNode = new TalvadexNode(id, type, width, x, y, fSharpMap2, MapModule.Map<string, GraphSerialization.ConnectionJson[], TalvadexConnection[]>(GraphSerialization.ConnectionJsonArrayDecoder.Instance, connectionMap), null, n.RootFlag);
+                TalvadexNode talvadexNode = new TalvadexNode(id, type, width, x, y, inputData, MapModule.Map<string, GraphSerialization.ConnectionJson[], TalvadexConnection[]>(GraphSerialization.ConnectionJsonArrayDecoder.Instance, connectionMap), null, n.RootFlag);
                 // The result is keyed by the stored node id. With duplicate ids, MapModule.OfArray
                 // keeps the entry that comes later in the array, so earlier nodes with that id are
                 // silently dropped.
-                array2[i] = new Tuple<string, TalvadexNode>(n.NodeId2, talvadexNode);
+                entries[i] = new Tuple<string, TalvadexNode>(n.NodeId, talvadexNode);
             }
-            return MapModule.OfArray<string, TalvadexNode>(array2);
+            return MapModule.OfArray<string, TalvadexNode>(entries);
         }
 
         /// <summary>
@@ -475,18 +470,18 @@ namespace Talvadex.Core
         [Serializable]
         internal sealed class NumberParsingControlValue : FSharpFunc<string, ControlValue>
         {
-            public FSharpFunc<string, double> func1;
-            public FSharpFunc<double, ControlValue> func2;
+            public FSharpFunc<string, double> parse;
+            public FSharpFunc<double, ControlValue> create;
 
-            internal NumberParsingControlValue(FSharpFunc<string, double> func1, FSharpFunc<double, ControlValue> func2)
+            internal NumberParsingControlValue(FSharpFunc<string, double> parse, FSharpFunc<double, ControlValue> create)
             {
-                this.func1 = func1;
-                this.func2 = func2;
+                this.parse = parse;
+                this.create = create;
             }
 
             public override ControlValue Invoke(string x)
             {
-                return this.func2.Invoke(this.func1.Invoke(x));
+                return this.create.Invoke(this.parse.Invoke(x));
             }
         }
 
@@ -640,18 +635,18 @@ namespace Talvadex.Core
         [Serializable]
         internal sealed class BooleanControlValueParser : FSharpFunc<string, ControlValue>
         {
-            public FSharpFunc<string, bool> func1;
-            public FSharpFunc<bool, ControlValue> func2;
+            public FSharpFunc<string, bool> parse;
+            public FSharpFunc<bool, ControlValue> create;
 
-            internal BooleanControlValueParser(FSharpFunc<string, bool> func1, FSharpFunc<bool, ControlValue> func2)
+            internal BooleanControlValueParser(FSharpFunc<string, bool> parse, FSharpFunc<bool, ControlValue> create)
             {
-                this.func1 = func1;
-                this.func2 = func2;
+                this.parse = parse;
+                this.create = create;
             }
 
             public override ControlValue Invoke(string x)
             {
-                return this.func2.Invoke(this.func1.Invoke(x));
+                return this.create.Invoke(this.parse.Invoke(x));
             }
         }
 
@@ -783,13 +778,12 @@ namespace Talvadex.Core
             {
                 // A failure here is thrown as an exception carrying Thoth's message. It is not
                 // returned as a DecodeError.
-                FSharpResult<string[], string> fSharpResult = Decode.Auto.fromString<string[]>(s, null, null);
-                if (fSharpResult.Tag != 0)
+                FSharpResult<string[], string> result = Decode.Auto.fromString<string[]>(s, null, null);
+                if (result.IsError)
                 {
-                    string errorValue = fSharpResult.ErrorValue;
-                    throw Operators.Failure(errorValue);
+                    throw Operators.Failure(result.ErrorValue);
                 }
-                return ControlValue.NewMultiSelectValue(fSharpResult.ResultValue);
+                return ControlValue.NewMultiSelectValue(result.ResultValue);
             }
 
             internal static readonly MultiSelectControlValueParser Instance = new MultiSelectControlValueParser();
@@ -986,13 +980,13 @@ namespace Talvadex.Core
         [CompilationMapping(SourceConstructFlags.RecordType | SourceConstructFlags.NonPublicRepresentation)]
         internal sealed class ConnectionJson : IEquatable<ConnectionJson>, IStructuralEquatable, IComparable<ConnectionJson>, IComparable, IStructuralComparable
         {
-            internal string TargetNodeId;
-            internal string TargetPortName;
+            internal string SourceNodeId;
+            internal string SourcePortName;
 
             internal ConnectionJson(string nodeId, string portName)
             {
-                this.TargetNodeId = nodeId;
-                this.TargetPortName = portName;
+                this.SourceNodeId = nodeId;
+                this.SourcePortName = portName;
             }
 
             [CompilationMapping(SourceConstructFlags.Field, 0)]
@@ -1000,7 +994,7 @@ namespace Talvadex.Core
             {
                 get
                 {
-                    return this.TargetNodeId;
+                    return this.SourceNodeId;
                 }
             }
 
@@ -1009,7 +1003,7 @@ namespace Talvadex.Core
             {
                 get
                 {
-                    return this.TargetPortName;
+                    return this.SourcePortName;
                 }
             }
 
@@ -1024,12 +1018,12 @@ namespace Talvadex.Core
                 {
                     return 1;
                 }
-                int num = string.CompareOrdinal(this.TargetNodeId, obj.TargetNodeId);
+                int num = string.CompareOrdinal(this.SourceNodeId, obj.SourceNodeId);
                 if (num != 0)
                 {
                     return num;
                 }
-                return string.CompareOrdinal(this.TargetPortName, obj.TargetPortName);
+                return string.CompareOrdinal(this.SourcePortName, obj.SourcePortName);
             }
 
             public int CompareTo(object obj)
@@ -1044,19 +1038,19 @@ namespace Talvadex.Core
                 {
                     return 1;
                 }
-                int num = string.CompareOrdinal(this.TargetNodeId, connectionJson.TargetNodeId);
+                int num = string.CompareOrdinal(this.SourceNodeId, connectionJson.SourceNodeId);
                 if (num != 0)
                 {
                     return num;
                 }
-                return string.CompareOrdinal(this.TargetPortName, connectionJson.TargetPortName);
+                return string.CompareOrdinal(this.SourcePortName, connectionJson.SourcePortName);
             }
 
             public int GetHashCode(IEqualityComparer comp)
             {
                 int num = 0;
-                num = -1640531527 + ((this.TargetPortName == null ? 0 : this.TargetPortName.GetHashCode()) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + ((this.TargetNodeId == null ? 0 : this.TargetNodeId.GetHashCode()) + ((num << 6) + (num >> 2)));
+                num = -1640531527 + ((this.SourcePortName == null ? 0 : this.SourcePortName.GetHashCode()) + ((num << 6) + (num >> 2)));
+                num = -1640531527 + ((this.SourceNodeId == null ? 0 : this.SourceNodeId.GetHashCode()) + ((num << 6) + (num >> 2)));
                 return num;
             }
 
@@ -1071,7 +1065,7 @@ namespace Talvadex.Core
                 {
                     return false;
                 }
-                return string.Equals(this.TargetNodeId, obj.TargetNodeId) && string.Equals(this.TargetPortName, obj.TargetPortName);
+                return string.Equals(this.SourceNodeId, obj.SourceNodeId) && string.Equals(this.SourcePortName, obj.SourcePortName);
             }
 
             public bool Equals(object obj, IEqualityComparer comp)
@@ -1090,7 +1084,7 @@ namespace Talvadex.Core
                 {
                     return false;
                 }
-                return string.Equals(this.TargetNodeId, obj.TargetNodeId) && string.Equals(this.TargetPortName, obj.TargetPortName);
+                return string.Equals(this.SourceNodeId, obj.SourceNodeId) && string.Equals(this.SourcePortName, obj.SourcePortName);
             }
 
             public override bool Equals(object obj)
@@ -1188,12 +1182,8 @@ namespace Talvadex.Core
         [CompilationMapping(SourceConstructFlags.RecordType | SourceConstructFlags.NonPublicRepresentation)]
         internal sealed class NodeJson : IEquatable<NodeJson>, IStructuralEquatable, IComparable<NodeJson>, IComparable, IStructuralComparable
         {
-            internal string NodeId2;
+            internal string NodeId;
             internal string NodeType;
-            /// <summary>
-            /// Both file formats go through this one entry point. It fails by throwing, never by
-            /// returning a partial map.
-            /// </summary>
             internal double PositionX;
             internal double PositionY;
             internal double NodeWidth;
@@ -1203,7 +1193,7 @@ namespace Talvadex.Core
 
             internal NodeJson(string id, string type, double x, double y, double width, FSharpMap<string, ControlValueJson> inputData, FSharpMap<string, ConnectionJson[]> connections, FSharpOption<bool> root)
             {
-                this.NodeId2 = id;
+                this.NodeId = id;
                 this.NodeType = type;
                 this.PositionX = x;
                 this.PositionY = y;
@@ -1218,7 +1208,7 @@ namespace Talvadex.Core
             {
                 get
                 {
-                    return this.NodeId2;
+                    return this.NodeId;
                 }
             }
 
@@ -1320,7 +1310,7 @@ namespace Talvadex.Core
             /// </summary>
             private int CompareFields(NodeJson other, IComparer comp)
             {
-                int num = string.CompareOrdinal(this.NodeId2, other.NodeId2);
+                int num = string.CompareOrdinal(this.NodeId, other.NodeId);
                 if (num != 0)
                 {
                     return num;
@@ -1368,7 +1358,7 @@ namespace Talvadex.Core
                 num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<double>(comp, this.PositionY) + ((num << 6) + (num >> 2)));
                 num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<double>(comp, this.PositionX) + ((num << 6) + (num >> 2)));
                 num = -1640531527 + ((this.NodeType == null ? 0 : this.NodeType.GetHashCode()) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + ((this.NodeId2 == null ? 0 : this.NodeId2.GetHashCode()) + ((num << 6) + (num >> 2)));
+                num = -1640531527 + ((this.NodeId == null ? 0 : this.NodeId.GetHashCode()) + ((num << 6) + (num >> 2)));
                 return num;
             }
 
@@ -1385,7 +1375,7 @@ namespace Talvadex.Core
                 }
                 // This comparer-based path uses ==, so a node with a NaN coordinate is never equal
                 // to itself here. This differs from Equals(NodeJson), which uses FloatsEqual.
-                return string.Equals(this.NodeId2, obj.NodeId2)
+                return string.Equals(this.NodeId, obj.NodeId)
                     && string.Equals(this.NodeType, obj.NodeType)
                     && this.PositionX == obj.PositionX
                     && this.PositionY == obj.PositionY
@@ -1412,7 +1402,7 @@ namespace Talvadex.Core
                     return false;
                 }
                 // This path uses ER semantics, so a NaN coordinate counts as equal to NaN.
-                return string.Equals(this.NodeId2, obj.NodeId2)
+                return string.Equals(this.NodeId, obj.NodeId)
                     && string.Equals(this.NodeType, obj.NodeType)
                     && FloatsEqual(this.PositionX, obj.PositionX)
                     && FloatsEqual(this.PositionY, obj.PositionY)
@@ -1944,13 +1934,12 @@ namespace Talvadex.Core
                 }
                 if (string.Equals(controlType, "multiSelect"))
                 {
-                    FSharpResult<string[], string> fSharpResult = Decode.Auto.fromString<string[]>(v.ValueText, null, null);
-                    if (fSharpResult.Tag != 0)
+                    FSharpResult<string[], string> result = Decode.Auto.fromString<string[]>(v.ValueText, null, null);
+                    if (result.IsError)
                     {
-                        string errorValue = fSharpResult.ErrorValue;
-                        throw Operators.Failure(errorValue);
+                        throw Operators.Failure(result.ErrorValue);
                     }
-                    return ControlValue.NewMultiSelectValue(fSharpResult.ResultValue);
+                    return ControlValue.NewMultiSelectValue(result.ResultValue);
                 }
                 if (string.Equals(controlType, "object"))
                 {
@@ -1982,7 +1971,7 @@ namespace Talvadex.Core
                 for (int i = 0; i < result.Length; i++)
                 {
                     ConnectionJson connection = connections[i];
-                    result[i] = new TalvadexConnection(connection.TargetNodeId, connection.TargetPortName);
+                    result[i] = new TalvadexConnection(connection.SourceNodeId, connection.SourcePortName);
                 }
                 return result;
             }
