@@ -151,28 +151,27 @@ namespace Talvadex.Core
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         internal object defaultPortResolver(TalvadexPortType portType, FSharpMap<string, ControlValue> inputData, object value)
         {
-            TalvadexPortType TalvadexPortType = portType;
-            if (TalvadexPortType.IsStringPort)
+            if (portType.IsStringPort)
             {
                 return ControlValueModule.toString(ControlValueModule.fromObj(value));
             }
-            if (TalvadexPortType.IsNumberPort)
+            if (portType.IsNumberPort)
             {
                 return ControlValueModule.toNumber(ControlValueModule.fromObj(value));
             }
-            if (TalvadexPortType.IsBooleanPort)
+            if (portType.IsBooleanPort)
             {
                 return ControlValueModule.toBoolean(ControlValueModule.fromObj(value));
             }
-            if (TalvadexPortType.IsContextPort)
+            if (portType.IsContextPort)
             {
                 return value;
             }
-            if (TalvadexPortType.IsAnyPort)
+            if (portType.IsAnyPort)
             {
                 return value;
             }
-            if (TalvadexPortType.IsCustomPort)
+            if (portType.IsCustomPort)
             {
                 return value;
             }

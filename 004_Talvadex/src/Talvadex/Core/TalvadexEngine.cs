@@ -82,11 +82,11 @@ namespace Talvadex.Core
                           // [3, 5, 7] through the ObjectValue branch.
                           case ControlValue.Tags.NumberValue:
                               {
-                                  var num1 = ((ControlValue.NumberValue)existingValueOrNone.Value).Item;
+                                  var existingNumber = ((ControlValue.NumberValue)existingValue).Item;
                                   if (value.IsNumberValue)
                                   {
-                                      var number2 = ((ControlValue.NumberValue)value).Item;
-                                      return MapModule.Add(key, ControlValue.NewObjectValue(new object[2] { num1, number2 }), acc);
+                                      var number = ((ControlValue.NumberValue)value).Item;
+                                      return MapModule.Add(key, ControlValue.NewObjectValue(new object[2] { existingNumber, number }), acc);
                                   }
                                   // A number followed by a non-number keeps the number and drops
                                   // the incoming value.
@@ -94,7 +94,7 @@ namespace Talvadex.Core
                               }
                           case ControlValue.Tags.ObjectValue:
                               {
-                                  var objectValue = ((ControlValue.ObjectValue)existingValueOrNone.Value).Item;
+                                  var objectValue = ((ControlValue.ObjectValue)existingValue).Item;
                                   // Only an existing object array grows. Any other object value
                                   // breaks out of the switch and is overwritten by the incoming
                                   // value at the end.
@@ -257,10 +257,10 @@ namespace Talvadex.Core
             // Debug: Log all nodes
             ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<FSharpFunc<string[], Unit>, TextWriter, Unit, Unit, string[]>("Nodes in graph: %A")).Invoke(SeqModule.ToArray(MapModule.Keys(nodes)));
             // Debug: Log root nodes (those with Root = true)
-            ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<FSharpFunc<string[], Unit>, TextWriter, Unit, Unit, string[]>("Root nodes: %A")).Invoke(SeqModule.ToArray(MapModule.Keys(MapModule.Filter<string, TalvadexNode>(FuncConvert.FromFunc<string, TalvadexNode, bool>((_arg1, node) => LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<FSharpOption<bool>>(node.Root, FSharpOption<bool>.Some(true))), nodes))));
+            ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<FSharpFunc<string[], Unit>, TextWriter, Unit, Unit, string[]>("Root nodes: %A")).Invoke(SeqModule.ToArray(MapModule.Keys(MapModule.Filter<string, TalvadexNode>(FuncConvert.FromFunc<string, TalvadexNode, bool>((id, node) => LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<FSharpOption<bool>>(node.Root, FSharpOption<bool>.Some(true))), nodes))));
 
             // Get all nodes marked as root
-            var rootNodes = MapModule.Filter(FuncConvert.FromFunc<string, TalvadexNode, bool>((_arg2, node) => LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<FSharpOption<bool>>(node.Root, FSharpOption<bool>.Some(true))), nodes);
+            var rootNodes = MapModule.Filter(FuncConvert.FromFunc<string, TalvadexNode, bool>((id, node) => LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<FSharpOption<bool>>(node.Root, FSharpOption<bool>.Some(true))), nodes);
             // With no root nodes, an empty map is returned instead of letting Head below fail on
             // an empty sequence.
             if (MapModule.IsEmpty(rootNodes))
@@ -270,7 +270,7 @@ namespace Talvadex.Core
             }
 
             // Execute all root nodes
-            var results = MapModule.Map(FuncConvert.FromFunc<string, TalvadexNode, FSharpMap<string, object>>((_arg3, node) =>
+            var results = MapModule.Map(FuncConvert.FromFunc<string, TalvadexNode, FSharpMap<string, object>>((id, node) =>
             {
                 // Debug: Log node processing
                 ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<string, Unit>>(
@@ -425,20 +425,20 @@ namespace Talvadex.Core
             // the graph comes back unchanged instead of failing.
             return MapModule.Change<string, TalvadexNode>(
               nodeId,
-              FuncConvert.FromFunc<FSharpOption<TalvadexNode>, FSharpOption<TalvadexNode>>(nodeOpt => nodeOpt is var existingNodeOpt && existingNodeOpt != null ? FSharpOption<TalvadexNode>.Some(
+              FuncConvert.FromFunc<FSharpOption<TalvadexNode>, FSharpOption<TalvadexNode>>(nodeOpt => nodeOpt != null ? FSharpOption<TalvadexNode>.Some(
                 new TalvadexNode(
-                  existingNodeOpt.Value.Id,
-                  existingNodeOpt.Value.Type,
-                  existingNodeOpt.Value.Width,
-                  existingNodeOpt.Value.X,
-                  existingNodeOpt.Value.Y,
+                  nodeOpt.Value.Id,
+                  nodeOpt.Value.Type,
+                  nodeOpt.Value.Width,
+                  nodeOpt.Value.X,
+                  nodeOpt.Value.Y,
                   MapModule.Add<string, ControlValue>(
                     portName,
                     value,
-                    existingNodeOpt.Value.InputData),
-                  existingNodeOpt.Value.Connections,
-                  existingNodeOpt.Value.Children,
-                  existingNodeOpt.Value.Root)) : null),
+                    nodeOpt.Value.InputData),
+                  nodeOpt.Value.Connections,
+                  nodeOpt.Value.Children,
+                  nodeOpt.Value.Root)) : null),
               nodes);
         }
         /// <summary>
@@ -454,20 +454,20 @@ namespace Talvadex.Core
         {
             return MapModule.Change<string, TalvadexNode>(
               nodeId,
-              FuncConvert.FromFunc<FSharpOption<TalvadexNode>, FSharpOption<TalvadexNode>>(nodeOpt => nodeOpt is var existingNodeOpt && existingNodeOpt != null ? FSharpOption<TalvadexNode>.Some(
+              FuncConvert.FromFunc<FSharpOption<TalvadexNode>, FSharpOption<TalvadexNode>>(nodeOpt => nodeOpt != null ? FSharpOption<TalvadexNode>.Some(
                 new TalvadexNode(
-                  existingNodeOpt.Value.Id,
-                  existingNodeOpt.Value.Type,
-                  existingNodeOpt.Value.Width,
-                  existingNodeOpt.Value.X,
-                  existingNodeOpt.Value.Y,
-                  existingNodeOpt.Value.InputData,
+                  nodeOpt.Value.Id,
+                  nodeOpt.Value.Type,
+                  nodeOpt.Value.Width,
+                  nodeOpt.Value.X,
+                  nodeOpt.Value.Y,
+                  nodeOpt.Value.InputData,
                   MapModule.Add<string, TalvadexConnection[]>(
                     portName,
                     connections,
-                    existingNodeOpt.Value.Connections),
-                  existingNodeOpt.Value.Children,
-                  existingNodeOpt.Value.Root)) : null),
+                    nodeOpt.Value.Connections),
+                  nodeOpt.Value.Children,
+                  nodeOpt.Value.Root)) : null),
               nodes);
         }
         /// <summary>
