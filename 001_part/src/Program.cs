@@ -48,11 +48,11 @@ class Program
             deletable: true,
             inputs: new PortType[] { numberPortType, numberPortType },
             outputs: new PortType[] { numberPortType },
-            initialWidth: Microsoft.FSharp.Core.FSharpOption<double>.Some(200),
-            sortIndex: Microsoft.FSharp.Core.FSharpOption<int>.Some(1),
-            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(false),
+            initialWidth: FSharpOption<double>.Some(200),
+            sortIndex: FSharpOption<int>.Some(1),
+            root: FSharpOption<bool>.Some(false),
             // "output" is the sum of inputs "a" and "b".
-            resolver: Microsoft.FSharp.Core.FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.Some(
+            resolver: FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.Some(
                 FuncConvert.FromFunc((TalvadexNode node, FSharpMap<string, ControlValue> inputData, NodeType nodeType, object context) =>
                     MapModule.OfArray(new[] { Tuple.Create("output", (object)ControlValue.NewNumberValue(ControlValueModule.toNumber(inputData["a"]) + ControlValueModule.toNumber(inputData["b"]))) })))
         );
@@ -68,11 +68,11 @@ class Program
             deletable: true,
             inputs: new PortType[] { textPortType, textPortType },
             outputs: new PortType[] { textPortType },
-            initialWidth: Microsoft.FSharp.Core.FSharpOption<double>.Some(200),
-            sortIndex: Microsoft.FSharp.Core.FSharpOption<int>.Some(2),
-            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(false),
+            initialWidth: FSharpOption<double>.Some(200),
+            sortIndex: FSharpOption<int>.Some(2),
+            root: FSharpOption<bool>.Some(false),
             // "output" is input "a" followed by input "b".
-            resolver: Microsoft.FSharp.Core.FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.Some(
+            resolver: FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>.Some(
                 FuncConvert.FromFunc((TalvadexNode node, FSharpMap<string, ControlValue> inputData, NodeType nodeType, object context) =>
                     MapModule.OfArray(new[] { Tuple.Create("output", (object)ControlValue.NewTextValue(ControlValueModule.toString(inputData["a"]) + ControlValueModule.toString(inputData["b"]))) })))
         );
@@ -102,8 +102,8 @@ class Program
                 Tuple.Create("b", ControlValue.NewNumberValue(3))
             }),
             connections: MapModule.Empty<string, TalvadexConnection[]>(),
-            children: Microsoft.FSharp.Core.FSharpOption<TalvadexNode>.None,
-            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(true)
+            children: FSharpOption<TalvadexNode>.None,
+            root: FSharpOption<bool>.Some(true)
         );
 
         // This node's type must repeat the custom name "concatText" exactly. Its inputs "a" and
@@ -119,8 +119,8 @@ class Program
                 Tuple.Create("b", ControlValue.NewTextValue(" World"))
             }),
             connections: MapModule.Empty<string, TalvadexConnection[]>(),
-            children: Microsoft.FSharp.Core.FSharpOption<TalvadexNode>.None,
-            root: Microsoft.FSharp.Core.FSharpOption<bool>.Some(true)
+            children: FSharpOption<TalvadexNode>.None,
+            root: FSharpOption<bool>.Some(true)
         );
 
         // Initialize plugin manager
@@ -139,7 +139,7 @@ class Program
         if (OptionModule.IsSome(configOption) && OptionModule.IsSome(engineOption))
         {
             // Resolve addition node
-            var addResult = ((FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>)addNumbersNode.Resolver)
+            var addResult = addNumbersNode.Resolver
                 .Value.Invoke(addNode)
                 .Invoke(addNode.InputData)
                 .Invoke(addNumbersNode)
@@ -152,7 +152,7 @@ class Program
             Console.WriteLine($"Addition result: {addResult["output"]}");
 
             // Resolve concatenation node
-            var concatResult = ((FSharpOption<FSharpFunc<TalvadexNode, FSharpFunc<FSharpMap<string, ControlValue>, FSharpFunc<NodeType, FSharpFunc<object, FSharpMap<string, object>>>>>>)concatTextNode.Resolver)
+            var concatResult = concatTextNode.Resolver
                 .Value.Invoke(concatNode)
                 .Invoke(concatNode.InputData)
                 .Invoke(concatTextNode)

@@ -96,7 +96,7 @@ public static class Program
                 Tuple.Create("concat", concatText)
             }),
             MapModule.Empty<string, PortType>(),
-            MapModule.Empty<string, Func<TalvadexPortType, Microsoft.FSharp.Collections.FSharpMap<string, ControlValue>, object, object>>()
+            MapModule.Empty<string, Func<TalvadexPortType, FSharpMap<string, ControlValue>, object, object>>()
         );
     
     // Node instances
@@ -145,7 +145,7 @@ public static class Program
     private static float TryExtractNumber(FSharpOption<ControlValue> value) =>
         value switch
         {
-            var opt when FSharpOption<ControlValue>.get_IsSome(opt) && 
+            var opt when OptionModule.IsSome(opt) && 
                          opt.Value is ControlValue.NumberValue numValue => (float)numValue.Item,
             _ => 0f
         };
@@ -157,7 +157,7 @@ public static class Program
     private static string TryExtractText(FSharpOption<ControlValue> value) =>
         value switch
         {
-            var opt when FSharpOption<ControlValue>.get_IsSome(opt) && 
+            var opt when OptionModule.IsSome(opt) && 
                          opt.Value is ControlValue.TextValue textValue => textValue.Item,
             _ => ""
         };

@@ -49,14 +49,14 @@ static class Program
             case var (conf, eng) when conf != null && eng != null:
                 // Test the addition node
                 var additionResult = FSharpFunc<TalvadexNode, FSharpMap<string, ControlValue>>.InvokeFast(
-                    addNumbers.Resolver.Value, additionNode, additionNode.InputData, addNumbers, (object)null);
+                    addNumbers.Resolver.Value, additionNode, additionNode.InputData, addNumbers, null);
                 // The resolver is invoked with a null context. The map indexer throws if the
                 // resolver gives no "output" key. With a = 5 and b = 3 this prints a value of 8.
                 Console.WriteLine($"Addition result: {additionResult["output"]}");
 
                 // Test the concatenation node
                 var concatResult = FSharpFunc<TalvadexNode, FSharpMap<string, ControlValue>>.InvokeFast(
-                    concatText.Resolver.Value, concatNode, concatNode.InputData, concatText, (object)null);
+                    concatText.Resolver.Value, concatNode, concatNode.InputData, concatText, null);
                 // With a = "Hello" and b = " World" the output is "Hello World".
                 Console.WriteLine($"Concatenation result: {concatResult["output"]}");
 
